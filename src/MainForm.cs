@@ -20,7 +20,9 @@ namespace MissGardanixSollatroApp
         [DllImport("user32.dll", SetLastError = true)]
         private static extern uint SetWindowDisplayAffinity(IntPtr hWnd, uint dwAffinity);
 
-        private const string START_URL = "https://lessons-portal.example/login";
+        // The site's address, read once; MISSGARDANIX_SITE_URL points the app at another server.
+        private static readonly string SITE_URL = Environment.GetEnvironmentVariable("MISSGARDANIX_SITE_URL") ?? "https://lessons-portal.example";
+        private static readonly string START_URL = SITE_URL + "/login";
 
         private WebView2 webView;
         private Panel offlinePanel;
@@ -53,7 +55,7 @@ namespace MissGardanixSollatroApp
         /// <summary>
         /// This default is used until a version check reply provides another download URL.
         /// </summary>
-        private string _pendingDownloadUrl = "https://lessons-portal.example/app-setup.exe";
+        private string _pendingDownloadUrl = SITE_URL + "/app-setup.exe";
         private const int APP_VERSION = 1; // رقم إصدار التطبيق الحالي المعتمد للمقارنة والتحديث
 
         /// <summary>
@@ -744,7 +746,7 @@ namespace MissGardanixSollatroApp
                     // are on the site's domain and are not WhatsApp, phone or mail links.
                     // Everything else is marked handled and given to the shell if its scheme
                     // allows it.
-                    if (url.StartsWith("whatsapp://") || url.Contains("wa.me") || url.StartsWith("tel:") || url.StartsWith("mailto:") || !url.Contains("lessons-portal.example"))
+                    if (url.StartsWith("whatsapp://") || url.Contains("wa.me") || url.StartsWith("tel:") || url.StartsWith("mailto:") || !url.Contains(new Uri(SITE_URL).Host))
                     {
                         e.Handled = true;
                         if (IsExternalLaunchAllowed(url))
@@ -813,7 +815,7 @@ namespace MissGardanixSollatroApp
             {
                 try
                 {
-                    string apiUrl = "https://lessons-portal.example/api/app-version-check?platform=windows&version=" + APP_VERSION;
+                    string apiUrl = SITE_URL + "/api/app-version-check?platform=windows&version=" + APP_VERSION;
                     var request = (HttpWebRequest)WebRequest.Create(apiUrl);
                     request.Timeout = 5000;
                     request.UserAgent = "MissGardanixApp/Windows MissGardanixVersion/" + APP_VERSION;
@@ -854,7 +856,7 @@ namespace MissGardanixSollatroApp
                                         }
                                     }
 
-                                    string dlUrl = "https://lessons-portal.example/app-setup.exe";
+                                    string dlUrl = SITE_URL + "/app-setup.exe";
                                     int downloadIdx = resultJson.IndexOf("\"download_url\":\"");
                                     if (downloadIdx >= 0)
                                     {
