@@ -22,22 +22,21 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Environment
     {
-        // A browser folder that does not exist stands for a machine without the runtime.
-        public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder, string userDataFolder)
+        // A browser folder that does not exist stands for a machine without the runtime. Like the
+        // real runtime, it always completes later, from the message loop.
+        public static async Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder, string userDataFolder)
         {
-            return Task.Run(() =>
+            await Task.Yield();
+            string folder = browserExecutableFolder ?? Environment.GetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER");
+            if (!string.IsNullOrEmpty(folder) && !Directory.Exists(folder))
             {
-                string folder = browserExecutableFolder ?? Environment.GetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER");
-                if (!string.IsNullOrEmpty(folder) && !Directory.Exists(folder))
-                {
-                    throw new WebView2RuntimeNotFoundException("No browser runtime in " + folder);
-                }
-                if (userDataFolder != null)
-                {
-                    Directory.CreateDirectory(userDataFolder);
-                }
-                return new CoreWebView2Environment();
-            });
+                throw new WebView2RuntimeNotFoundException("No browser runtime in " + folder);
+            }
+            if (userDataFolder != null)
+            {
+                Directory.CreateDirectory(userDataFolder);
+            }
+            return new CoreWebView2Environment();
         }
     }
 

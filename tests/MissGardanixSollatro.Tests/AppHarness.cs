@@ -102,14 +102,18 @@ namespace MissGardanixSollatro.Tests
             catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
         }
 
-        /// <summary>Raises an event of the browser as a page's script would.</summary>
-        public static T Raise<T>(object source, string eventName, params object[] argValues) where T : EventArgs
+        /// <summary>Event arguments of the browser, made as the browser makes them.</summary>
+        public static T NewArgs<T>(params object[] values)
         {
-            var args = (T)Activator.CreateInstance(typeof(T), BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, null, argValues, null);
+            return (T)Activator.CreateInstance(typeof(T), BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, null, values, null);
+        }
+
+        /// <summary>Raises an event of the browser as a page's script would.</summary>
+        public static void Raise(object source, string eventName, EventArgs args)
+        {
             var handler = (Delegate)source.GetType().GetField(eventName, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(source);
             try { handler.DynamicInvoke(source, args); }
             catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
-            return args;
         }
     }
 
