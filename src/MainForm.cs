@@ -731,9 +731,12 @@ namespace MissGardanixSollatroApp
 
                 webView.CoreWebView2.PermissionRequested += (s, e) =>
                 {
-                    // Camera and microphone are granted without asking. Every other permission
-                    // kind is left to the default handling.
-                    if (e.PermissionKind == CoreWebView2PermissionKind.Camera || e.PermissionKind == CoreWebView2PermissionKind.Microphone)
+                    // Camera and microphone are granted without asking, but only to the site's own
+                    // origin. Other origins and every other permission kind are left to the
+                    // default handling.
+                    Uri origin;
+                    if ((e.PermissionKind == CoreWebView2PermissionKind.Camera || e.PermissionKind == CoreWebView2PermissionKind.Microphone) &&
+                        Uri.TryCreate(e.Uri, UriKind.Absolute, out origin) && origin.GetLeftPart(UriPartial.Authority) == new Uri(SITE_URL).GetLeftPart(UriPartial.Authority))
                     {
                         e.State = CoreWebView2PermissionState.Allow;
                     }
@@ -785,10 +788,16 @@ namespace MissGardanixSollatroApp
             catch (Exception ex)
             {
                 // The runtime-missing exception can arrive wrapped, so the inner exception is
-                // checked too. All other startup failures are ignored.
+                // checked too. Any other startup failure shows the offline screen, whose Retry
+                // starts the browser again.
                 if (ex is Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException || (ex.InnerException != null && ex.InnerException is Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException))
                 {
                     InstallWebView2RuntimeAndRetry();
+                }
+                else
+                {
+                    webView.Visible = false;
+                    offlinePanel.Visible = true;
                 }
             }
         }

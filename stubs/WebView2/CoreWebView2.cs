@@ -56,12 +56,14 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2PermissionRequestedEventArgs : EventArgs
     {
-        internal CoreWebView2PermissionRequestedEventArgs(CoreWebView2PermissionKind permissionKind)
+        internal CoreWebView2PermissionRequestedEventArgs(CoreWebView2PermissionKind permissionKind, string uri)
         {
             PermissionKind = permissionKind;
+            Uri = uri;
         }
 
         public CoreWebView2PermissionKind PermissionKind { get; }
+        public string Uri { get; }
         public CoreWebView2PermissionState State { get; set; }
     }
 

@@ -93,10 +93,13 @@ namespace MissGardanixSollatro.Tests
 
                 foreach (var kind in new[] { CoreWebView2PermissionKind.Camera, CoreWebView2PermissionKind.Microphone, CoreWebView2PermissionKind.UnknownPermission })
                 {
-                    var permission = NewArgs<CoreWebView2PermissionRequestedEventArgs>(kind);
+                    var permission = NewArgs<CoreWebView2PermissionRequestedEventArgs>(kind, Site + "/");
                     Raise(core, "PermissionRequested", permission);
                     Assert.Equal(kind == CoreWebView2PermissionKind.UnknownPermission ? CoreWebView2PermissionState.Default : CoreWebView2PermissionState.Allow, permission.State);
                 }
+                var foreign = NewArgs<CoreWebView2PermissionRequestedEventArgs>(CoreWebView2PermissionKind.Camera, "https://elsewhere.example/");
+                Raise(core, "PermissionRequested", foreign);
+                Assert.Equal(CoreWebView2PermissionState.Default, foreign.State);
             });
         }
 
