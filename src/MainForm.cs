@@ -437,7 +437,7 @@ namespace MissGardanixSollatroApp
                 Visible = false
             };
 
-            TableLayoutPanel rLayout = new TableLayoutPanel
+            TableLayoutPanel recorderLayout = new TableLayoutPanel
             {
                 Dock = DockStyle.Fill,
                 ColumnCount = 1,
@@ -446,12 +446,12 @@ namespace MissGardanixSollatroApp
             };
             // A single full-width column lets the controls anchored with None sit centred
             // horizontally.
-            rLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-            rLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 35f));
-            rLayout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            rLayout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            rLayout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            rLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 65f));
+            recorderLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+            recorderLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 35f));
+            recorderLayout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            recorderLayout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            recorderLayout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            recorderLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 65f));
 
             lblRecorderTitle = new Label
             {
@@ -500,11 +500,11 @@ namespace MissGardanixSollatroApp
             };
             btnRecorderStatus.FlatAppearance.BorderSize = 0;
 
-            rLayout.Controls.Add(lblRecorderTitle, 0, 1);
-            rLayout.Controls.Add(lblRecorderBadge, 0, 2);
-            rLayout.Controls.Add(lblRecorderDesc, 0, 3);
-            rLayout.Controls.Add(btnRecorderStatus, 0, 4);
-            recorderWarningPanel.Controls.Add(rLayout);
+            recorderLayout.Controls.Add(lblRecorderTitle, 0, 1);
+            recorderLayout.Controls.Add(lblRecorderBadge, 0, 2);
+            recorderLayout.Controls.Add(lblRecorderDesc, 0, 3);
+            recorderLayout.Controls.Add(btnRecorderStatus, 0, 4);
+            recorderWarningPanel.Controls.Add(recorderLayout);
             this.Controls.Add(recorderWarningPanel);
 
             // Update Panel (Hidden by default)
@@ -515,19 +515,19 @@ namespace MissGardanixSollatroApp
                 Visible = false
             };
 
-            TableLayoutPanel upLayout = new TableLayoutPanel
+            TableLayoutPanel updateLayout = new TableLayoutPanel
             {
                 Dock = DockStyle.Fill,
                 ColumnCount = 1,
                 RowCount = 5,
                 Padding = new Padding(25)
             };
-            upLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-            upLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 35f));
-            upLayout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            upLayout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            upLayout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            upLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 65f));
+            updateLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+            updateLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 35f));
+            updateLayout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            updateLayout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            updateLayout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            updateLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 65f));
 
             lblUpdateTitle = new Label
             {
@@ -584,11 +584,11 @@ namespace MissGardanixSollatroApp
                 catch { }
             };
 
-            upLayout.Controls.Add(lblUpdateTitle, 0, 1);
-            upLayout.Controls.Add(lblUpdateVersion, 0, 2);
-            upLayout.Controls.Add(lblUpdateDesc, 0, 3);
-            upLayout.Controls.Add(btnDownloadUpdate, 0, 4);
-            updatePanel.Controls.Add(upLayout);
+            updateLayout.Controls.Add(lblUpdateTitle, 0, 1);
+            updateLayout.Controls.Add(lblUpdateVersion, 0, 2);
+            updateLayout.Controls.Add(lblUpdateDesc, 0, 3);
+            updateLayout.Controls.Add(btnDownloadUpdate, 0, 4);
+            updatePanel.Controls.Add(updateLayout);
             this.Controls.Add(updatePanel);
         }
 
