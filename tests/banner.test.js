@@ -1,4 +1,4 @@
-// J3: the watermark banner script that MainForm registers on every document, taken from its
+// The watermark banner script that MainForm registers on every document, taken from its
 // scriptSource literal and run in jsdom.
 const test = require('node:test');
 const assert = require('node:assert');

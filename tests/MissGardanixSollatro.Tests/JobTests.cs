@@ -12,7 +12,7 @@ using static MissGardanixSollatro.Tests.AppHarness;
 
 namespace MissGardanixSollatro.Tests
 {
-    /// <summary>J2 lock-down, J4 outside links, J6 recorder guard, J9 missing runtime and J10 keys.</summary>
+    /// <summary>Lock-down, outside links, recorder guard, missing runtime and keys.</summary>
     public class JobTests
     {
         [Fact]

@@ -8,7 +8,7 @@ using static MissGardanixSollatro.Tests.AppHarness;
 
 namespace MissGardanixSollatro.Tests
 {
-    /// <summary>J1 start, J5 offline screen and J8 forced update, against the tests' own site.</summary>
+    /// <summary>Start, offline screen and forced update, against the tests' own site.</summary>
     public class SiteTests
     {
         [Fact]
